@@ -1,0 +1,56 @@
+using System;
+using System.Text;
+using System.IO;
+using System.Diagnostics;
+using System.Security.Principal;
+using System.Threading;
+
+namespace Updater
+{
+    public class Utilities
+    {
+
+        private static StreamWriter sw;
+
+        public static void Exit(string ProgramDataFodler,int ExitNr)
+        {
+            debug(ProgramDataFodler, "Updater.log", "Exit(" + ExitNr.ToString()+")", 1);
+            Environment.Exit(ExitNr);
+        }
+
+        public static string glue(string val1, string val2)
+        {
+            if (!val1.EndsWith(@"\"))
+                return val1 + @"\" + val2;
+            else
+                return val1 + val2;
+        }
+
+        public static void debug(string ProgramDataFodler, string Filename, string Msg, int DepthNr)
+        {
+            StackTrace stackTrace = new StackTrace();           // get call stack
+            StackFrame stackFrame = stackTrace.GetFrame(DepthNr);  // get method calls (frames)
+            string methodName = stackFrame.GetMethod().Name;
+
+            sw= new StreamWriter(glue(ProgramDataFodler, Filename), true, Encoding.Unicode);
+
+            // Write the Header
+            String HeaderMsg = "";
+            for (int i = 0; i < stackTrace.GetFrames().Length-1; i++)
+                HeaderMsg+= " ";
+            
+            HeaderMsg = HeaderMsg + methodName + "|" + DateTime.Now.ToLongTimeString() + "|" + DateTime.Now.ToShortTimeString() + "|" + Msg;
+            
+            sw.WriteLine(HeaderMsg);
+            sw.Close();
+        }
+
+        public static bool AdminRights()
+        {
+
+            AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
+            var principal = (WindowsPrincipal)Thread.CurrentPrincipal;
+            return principal.IsInRole(WindowsBuiltInRole.Administrator);
+        }
+    }
+}
