@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Threading;
 using System.Windows;
+using Updater;
 
 namespace VersionUpdater
 {
@@ -139,7 +140,7 @@ namespace VersionUpdater
                     else Utilities.Exit(ProgramDataFolder, 8);
                     break;
                 case Action_onlyVersionCheckHDD:
-                    if (getMaxVersionOnHDD() > ProgVersion) Utilities.Exit(ProgramDataFolder, 9);
+                    if (getMaxVersionOnHDDVersion() > ProgVersion) Utilities.Exit(ProgramDataFolder, 9);
                     else Utilities.Exit(ProgramDataFolder, 0);
                     break;
             }
@@ -375,7 +376,7 @@ namespace VersionUpdater
 
                         Debug(ProgramDataFolder, "System.IO.Path.GetExtension(files[i]) = " + Path.GetExtension(files[i]));
                         Debug(ProgramDataFolder, "new FileInfo(files[i]).Length = " + new FileInfo(files[i]).Length);
-                        string aFile = files[i].Replace(".info", getVersionExtension(files[i])).ToLower();
+                        string aFile = files[i].Replace(".info", getVersionExtension(files[i]));
                         Debug(ProgramDataFolder, "aFile = " + aFile);
                         if (File.Exists(aFile))
                         {
@@ -385,7 +386,7 @@ namespace VersionUpdater
                                 Debug(ProgramDataFolder, "(new FileInfo(aFile).Length == size)");
                                 maxVersion = Convert.ToDouble(fname);
                                 Debug(ProgramDataFolder, "maxVersion = " + maxVersion);
-                                res = files[i].Replace(".info", getVersionExtension(files[i])).ToLower();
+                                res = files[i].Replace(".info", getVersionExtension(files[i]));
                                 Debug(ProgramDataFolder, "res = " + res);
                             }
                             else Debug(ProgramDataFolder, "(new FileInfo(aFile).Length != size)");
@@ -436,7 +437,7 @@ namespace VersionUpdater
 
                         Debug(ProgramDataFolder, "System.IO.Path.GetExtension(files[i]) = " + Path.GetExtension(files[i]));
                         Debug(ProgramDataFolder, "new FileInfo(files[i]).Length = " + new FileInfo(files[i]).Length);
-                        string aFile = files[i].Replace(".info", getVersionExtension(files[i])).ToLower();
+                        string aFile = files[i].Replace(".info", getVersionExtension(files[i]));
                         Debug(ProgramDataFolder, "aFile = " + aFile);
                         if (File.Exists(aFile))
                         {
@@ -446,7 +447,7 @@ namespace VersionUpdater
                                 Debug(ProgramDataFolder, "(new FileInfo(aFile).Length == size)");
                                 maxVersion = Convert.ToDouble(fname);
                                 Debug(ProgramDataFolder, "maxVersion = " + maxVersion);
-                                res = files[i].Replace(".info", getVersionExtension(files[i])).ToLower();
+                                res = files[i].Replace(".info", getVersionExtension(files[i]));
                                 Debug(ProgramDataFolder, "res = " + res);
                             }
                             else Debug(ProgramDataFolder, "(new FileInfo(aFile).Length != size)");
@@ -850,9 +851,9 @@ namespace VersionUpdater
             if (getMaxVersionOnHDD() > ProgVersion)
             {
                 Debug(ProgramDataFolder, "getMaxVersionOnHDD() > ProgVersion");
-                Debug(ProgramDataFolder, "startUpdater(" + getMaxVersionOnHDDFilename() + "," + getVersionAction(getMaxVersionOnHDDFilename()));
+                Debug(ProgramDataFolder, "startUpdater(" + getMaxVersionOnHDDFilename() + "," + getVersionAction(getMaxVersionOnHDDVersion()));
                 Debug(ProgramDataFolder, "getMaxVersionOnHDDFilename() = " + getMaxVersionOnHDDVersion());
-                startUpdater(getMaxVersionOnHDDFilename(), comm.FTTPInfoDaten.StringToAfterDownloadAction(getVersionAction(getMaxVersionOnHDDFilename())), getMaxVersionOnHDDVersion());
+                startUpdater(getMaxVersionOnHDDFilename(), comm.FTTPInfoDaten.StringToAfterDownloadAction(getVersionAction(getMaxVersionOnHDDVersion())), getMaxVersionOnHDDVersion());
             }
             else
             {

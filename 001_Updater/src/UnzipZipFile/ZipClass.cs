@@ -32,7 +32,7 @@ namespace UnzipZipFile
         //  ---------------------------------------------------  
         private void Debug(String what)
         {
-            Updater.Utilities.debug(ProgramName, "UpdaterZipper.dat", what, 2);
+            Updater.Utilities.debug(ProgramDataFolder, "UpdaterZipper.dat", what, 2);
         }
 
         // Methode zur umwandlung in bytefolgen
@@ -101,8 +101,8 @@ namespace UnzipZipFile
         {
             string full = Path.GetFullPath(path);
             string root = Path.GetFullPath(baseDir);
-            if (!root.EndsWith("\\"))
-                root = root + "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root = root + Path.DirectorySeparatorChar;
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
