@@ -174,12 +174,6 @@ namespace VersionUpdater
             Utilities.debug(ProgramDataFolder, "VersionUpdater.log", what, 2);
         }
 
-        private static string hidePasswordLine(string line)
-        {
-            if (line != null && line.IndexOf("FTPPassword") > -1) return "FTPPassword=****";
-            return line;
-        }
-
         private static string quoteArgument(string value)
         {
             if (value == null) value = "";
@@ -806,7 +800,7 @@ namespace VersionUpdater
                 while (!readerLocal.EndOfStream)
                 {
                     FTPDat.Add(readerLocal.ReadLine());
-                    Debug(ProgramDataFolder, "line read : " + hidePasswordLine(FTPDat[FTPDat.Count - 1]));
+                    Debug(ProgramDataFolder, "line read : " + Utilities.hidePasswordLine(FTPDat[FTPDat.Count - 1]));
                 }
                 readerLocal.Close();
                 Debug(ProgramDataFolder, "all Data read");
@@ -829,12 +823,12 @@ namespace VersionUpdater
                     }
                     if (FTPDat[i].IndexOf("FTPPassword") > -1)
                     {
-                        Debug(ProgramDataFolder, "Content recognized : " + hidePasswordLine(FTPDat[i]));
+                        Debug(ProgramDataFolder, "Content recognized : " + Utilities.hidePasswordLine(FTPDat[i]));
                         FTPDat[i] = "FTPPassword" + '=' + comm.FTTPInfoDaten.nextftpPassword;
-                        Debug(ProgramDataFolder, "write new Content : " + hidePasswordLine(FTPDat[i]));
+                        Debug(ProgramDataFolder, "write new Content : " + Utilities.hidePasswordLine(FTPDat[i]));
                     }
                     writer.WriteLine(FTPDat[i]);
-                    Debug(ProgramDataFolder, "write new Content : " + hidePasswordLine(FTPDat[i]));
+                    Debug(ProgramDataFolder, "write new Content : " + Utilities.hidePasswordLine(FTPDat[i]));
                 }
                 writer.Close();
                 Debug(ProgramDataFolder, "all Data written");

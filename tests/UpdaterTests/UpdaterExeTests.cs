@@ -22,6 +22,7 @@ namespace UpdaterTests
                 Assert.Equal("tief", File.ReadAllText(Path.Combine(s.Prog, "sub", "d.txt")));
                 others[0] = "localVersionNr=2,5000";
                 Assert.Equal(others, File.ReadAllLines(s.VersionDat));
+                Assert.DoesNotContain(Sandbox.Password, s.Log("Updater.log"));
                 Sandbox.WaitFor(() => File.Exists(s.Started));
 
                 Assert.Equal(0, Install(s, s.Archive(@".\..\evil.txt", "böse"), "unzipandexecute", "3,0000"));

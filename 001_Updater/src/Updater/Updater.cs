@@ -129,7 +129,7 @@ namespace Updater
                 while (!sr.EndOfStream)
                 {
                     list.Add(sr.ReadLine());
-                    Debug(ProgramDataFolder, "read line = " + list[list.Count - 1]);
+                    Debug(ProgramDataFolder, "read line = " + Utilities.hidePasswordLine(list[list.Count - 1]));
                 }
                 sr.Close();
                 Debug(ProgramDataFolder, "all lines read");
@@ -147,7 +147,7 @@ namespace Updater
                         Debug(ProgramDataFolder, "new Version line = " + list[i]);
                     }
                     sw.WriteLine(list[i]);
-                    Debug(ProgramDataFolder, "write line = " + list[i]);
+                    Debug(ProgramDataFolder, "write line = " + Utilities.hidePasswordLine(list[i]));
                 }
                 sw.Close();
                 Debug(ProgramDataFolder, "all lines written");

@@ -45,6 +45,13 @@ namespace Updater
             sw.Close();
         }
 
+        // die Zeile mit dem FTP-Passwort wird nur maskiert ins Log geschrieben
+        public static string hidePasswordLine(string line)
+        {
+            if (line != null && line.IndexOf("FTPPassword") > -1) return "FTPPassword=****";
+            return line;
+        }
+
         public static bool AdminRights()
         {
 
