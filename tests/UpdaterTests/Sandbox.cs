@@ -92,7 +92,7 @@ namespace UpdaterTests
         }
 
         // legt die Update-Datei und <ProgramName>_<Language>.FTPInfo (die ersten 'lines' Zeilen) auf den Server
-        public void Serve(string version, string update, string action = "unzipandexecute", int lines = 10, string nextUser = User)
+        public void Serve(string version, string update, int lines = 10, string nextUser = User)
         {
             string file = "MyApp_" + version + ".zip";
             File.Copy(update, Path.Combine(Served, file), true);
@@ -100,7 +100,7 @@ namespace UpdaterTests
             {
                 "NextFTPServer=" + FtpUrl, "NextFTPUser=" + nextUser, "NextFTPPassword=" + Password,
                 "Version=" + version, "FTPFile=" + FtpUrl + file, "FTPUser=" + User, "FTPPassword=" + Password,
-                "ActionAfterDownload=" + action, "FileSizeBytes=" + new FileInfo(update).Length, "InfoHTTPSite=http://localhost/info"
+                "ActionAfterDownload=unzipandexecute", "FileSizeBytes=" + new FileInfo(update).Length, "InfoHTTPSite=http://localhost/info"
             };
             File.WriteAllLines(Path.Combine(Served, "MyApp_de.FTPInfo"), info.Take(lines));
         }
