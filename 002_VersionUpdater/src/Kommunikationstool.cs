@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Globalization;
 using System.Xml;
 using System.Xml.XPath;
 using System.Net;
@@ -221,6 +222,7 @@ namespace VersionUpdater
             {
                 Debug(ProgramDataFolder, "Catch");
                 Debug(ProgramDataFolder, "Exception = " + ex.ToString());
+                Utilities.Exit(ProgramDataFolder, 7);
             }
             Debug(ProgramDataFolder, "Ende");
         }
@@ -528,8 +530,18 @@ namespace VersionUpdater
                     Debug(ProgramDataFolder, "fname = " + fname);
                     if (Convert.ToDouble(fname) == version)
                     {
-                        Debug(ProgramDataFolder, "Ende, return = true");
-                        return true;
+                        // die Version zaehlt nur, wenn ihr Download vollstaendig ist
+                        StreamReader sr = new StreamReader(files[i]);
+                        sr.ReadLine();
+                        sr.ReadLine();
+                        long size = Convert.ToInt64(sr.ReadLine());
+                        sr.Close();
+                        string aFile = files[i].Replace(".info", getVersionExtension(files[i]));
+                        if (File.Exists(aFile) && new FileInfo(aFile).Length == size)
+                        {
+                            Debug(ProgramDataFolder, "Ende, return = true");
+                            return true;
+                        }
                     }
                 }
             }
@@ -626,7 +638,7 @@ namespace VersionUpdater
                         else if (line.IndexOf("Version=") > -1)
                         {
                             line = line.Remove(0, "Version=".Length);
-                            FTTPInfoDaten.Version = Convert.ToDouble(line.Replace(".", ","));
+                            FTTPInfoDaten.Version = Convert.ToDouble(line.Replace(",", "."), CultureInfo.InvariantCulture);
                             Debug(ProgramDataFolder, "FTTPInfoDaten.Version = " + FTTPInfoDaten.Version.ToString("N4"));
                             count++;
                         }
@@ -874,7 +886,7 @@ namespace VersionUpdater
             {
                 Debug(ProgramDataFolder, "Ende");
                 Debug(ProgramDataFolder, "return \"\"");
-                return "";
+                return "\"\"";
             }
         }
 
@@ -1031,7 +1043,7 @@ namespace VersionUpdater
                                         }
                                         if (XmlInputFile.ChildNodes[k].Name == "localVersionNr")
                                         {
-                                            ProgVersion = Convert.ToDouble(XmlInputFile.ChildNodes[k].ChildNodes[0].Value.Replace(".", ","));
+                                            ProgVersion = Convert.ToDouble(XmlInputFile.ChildNodes[k].ChildNodes[0].Value.Replace(",", "."), CultureInfo.InvariantCulture);
                                         }
                                         if (XmlInputFile.ChildNodes[k].Name == "ProgramfilesFolder")
                                         {

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace UpdaterTests
@@ -25,8 +27,16 @@ namespace UpdaterTests
                 Assert.DoesNotContain(Sandbox.Password, s.Log("Updater.log"));
                 Sandbox.WaitFor(() => File.Exists(s.Started));
 
-                Assert.Equal(0, Install(s, s.Archive(@".\..\evil.txt", "böse"), "unzipandexecute", "3,0000"));
+                Assert.Equal(1, Install(s, s.Archive(@".\..\evil.txt", "böse"), "unzipandexecute", "3,0000"));
                 Assert.False(File.Exists(Path.Combine(s.Root, "evil.txt")));
+                Assert.Equal(others, File.ReadAllLines(s.VersionDat));
+
+                // ein abgeschnittenes Archiv ueberschreibt nichts und gilt nicht als installiert
+                Random r = new Random(1);
+                string big = s.Archive(@".\readme.txt", new string(Enumerable.Range(0, 200000).Select(i => (char)('a' + r.Next(26))).ToArray()));
+                File.WriteAllBytes(big, File.ReadAllBytes(big).Take((int)new FileInfo(big).Length / 2).ToArray());
+                Assert.Equal(1, Install(s, big, "unzipandexecute", "3,0000"));
+                Assert.Equal("neu", File.ReadAllText(Path.Combine(s.Prog, "readme.txt")));
                 Assert.Equal(others, File.ReadAllLines(s.VersionDat));
             }
         }
@@ -43,7 +53,7 @@ namespace UpdaterTests
                 Sandbox.WaitFor(() => File.Exists(s.Started));
 
                 File.Delete(s.Started);
-                Assert.Equal(0, Install(s, s.Script("fail.sh", "exit 3"), "execute", "3,0000"));
+                Assert.Equal(1, Install(s, s.Script("fail.sh", "exit 3"), "execute", "3,0000"));
                 Assert.Equal("localVersionNr=2,5000", File.ReadAllLines(s.VersionDat)[0]);
                 Sandbox.WaitFor(() => File.Exists(s.Started));
             }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -15,6 +16,20 @@ namespace UpdaterTests
                 s.Serve("2.5", s.Archive(@".\a.txt", "a"));
                 Assert.Equal(9, s.VersionUpdater(3, "2.0"));
                 Assert.Equal(0, s.VersionUpdater(3, "2.5"));
+
+                // unter einer Kultur mit Dezimalpunkt gelten dieselben Versionen
+                string lang = Environment.GetEnvironmentVariable("LANG");
+                Environment.SetEnvironmentVariable("LANG", "en_US.UTF-8");
+                try
+                {
+                    Assert.Equal(9, s.VersionUpdater(3, "2.10"));
+                    s.Serve("2.10", s.Archive(@".\a.txt", "a"));
+                    Assert.Equal(0, s.VersionUpdater(3, "2.5"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("LANG", lang);
+                }
 
                 s.Serve("2.5", s.Archive(@".\a.txt", "a"), lines: 9);
                 Assert.Equal(8, s.VersionUpdater(3, "2.0"));
@@ -84,8 +99,15 @@ namespace UpdaterTests
                 s.StartServer();
                 s.Serve("2.5", s.Archive(@".\readme.txt", "neu"));
 
+                string zip = Path.Combine(s.TempInet, "ver2,5000.zip");
                 Assert.Equal(5, s.VersionUpdater(0));
-                Sandbox.WaitFor(() => File.Exists(Path.Combine(s.TempInet, "ver2,5000.zip")));
+                Sandbox.WaitFor(() => File.Exists(zip));
+
+                // ein abgebrochener Download (nur die .info) wird neu geladen, nicht installiert
+                Sandbox.WaitFor(() => s.Log("Updater.log").Contains("Exit(0)"));
+                File.Delete(zip);
+                Assert.Equal(5, s.VersionUpdater(0));
+                Sandbox.WaitFor(() => File.Exists(zip));
                 Assert.Equal(3, s.VersionUpdater(0));
                 Sandbox.WaitFor(() => File.Exists(s.Started));
                 Assert.Equal("neu", File.ReadAllText(Path.Combine(s.Prog, "readme.txt")));

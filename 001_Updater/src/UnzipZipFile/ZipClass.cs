@@ -130,6 +130,8 @@ namespace UnzipZipFile
 
                 byte[] k = new byte[j[0]]; // hierin kommt der Dateiname rein mit der angegebenen byte Anzahl
                 bytesRead = readFully(k);
+                if (bytesRead != k.Length)
+                    throw new IOException("Archive truncated");
 
                 string fname = "";  // hierin wird die Byte Folge ersetzt
                 Debug("fname = " + fname);
@@ -175,6 +177,8 @@ namespace UnzipZipFile
 
                     bytesRead = readFully(file);  //lesen der Datei aus dem Archiv
                     Debug("bytesRead = " + bytesRead);
+                    if (bytesRead != file.Length)   // Archiv beschaedigt oder abgeschnitten
+                        throw new IOException("Archive truncated: " + fname);
 
                     FileStream fs2 = new FileStream(fname, System.IO.FileMode.Create);  // schreiben der Datei im akutellen Verzeichnis
                     fs2.Write(file, 0, file.Length);
@@ -245,7 +249,7 @@ namespace UnzipZipFile
                 for (int j = 0; j < files.Length; j++)
                 {
                     string neu = relpath + "\\" + Path.GetFileName(files[j]);
-                    res = res && AddFile(files[j], neu);
+                    res = AddFile(files[j], neu) && res;
                 }
 
 
@@ -347,7 +351,7 @@ namespace UnzipZipFile
         try
         {
             this.Archivname = outputFile;
-            fs = new FileStream(outputFile, FileMode.OpenOrCreate);  // initializen des neuen FileStreams
+            fs = new FileStream(outputFile, FileMode.Create);  // initializen des neuen FileStreams
             compressedzipStream = new DeflateStream(this.fs, CompressionMode.Compress, true);
             Offset = 0;
             Debug("Ende, return = true");

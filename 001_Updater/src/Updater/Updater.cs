@@ -116,8 +116,9 @@ namespace Updater
 
         }
 
-        private void patchVersiondat(string versiondatfile,string version)
+        private bool patchVersiondat(string versiondatfile,string version)
         {
+            bool res = true;
             try
             {
                 Debug(ProgramDataFolder, "Start");
@@ -156,9 +157,10 @@ namespace Updater
             {
                 Debug(ProgramDataFolder, "Catch");
                 Debug(ProgramDataFolder, "Exception = " + e.ToString());
+                res = false;
             }
             Debug(ProgramDataFolder, "Ende");
-
+            return res;
         }
 
         private bool Update(string[] args)
@@ -201,10 +203,13 @@ namespace Updater
                         if(zipper.Exceptionoccured==false)
                         {
                             Debug(ProgramDataFolder, "Zipper - no Exception occured");
-                            patchVersiondat(versiondat, version);
+                            res = patchVersiondat(versiondat, version);
                         }
                         else
+                        {
                             Debug(ProgramDataFolder, "Zipper - Exception occured = " + zipper.Exceptionoccured);
+                            res = false;
+                        }
 
                         Process p = new Process();
                         p.StartInfo.UseShellExecute = false;
@@ -221,7 +226,7 @@ namespace Updater
                         {
                             Debug(ProgramDataFolder, "Execute");
                             Process p = new Process();
-                            p.StartInfo.UseShellExecute = false;
+                            p.StartInfo.UseShellExecute = true;
                             p.StartInfo.CreateNoWindow = true;
                             p.StartInfo.FileName = updateFile;
                             p.StartInfo.Arguments = "";
@@ -237,8 +242,7 @@ namespace Updater
                             p.WaitForExit();
                             Debug(ProgramDataFolder, "startUpdater, exited");
                             Debug(ProgramDataFolder, "p.ExitCode = " + p.ExitCode);
-                            if (p.ExitCode == 0)
-                                patchVersiondat(versiondat, version);
+                            res = p.ExitCode == 0 && patchVersiondat(versiondat, version);
 
                             p = new Process();
                             p.StartInfo.UseShellExecute = false;
@@ -365,6 +369,7 @@ namespace Updater
                     {
                         Debug(ProgramDataFolder, "Catch");
                         Debug(ProgramDataFolder, "Exception = " + e.ToString());
+                        Utilities.Exit(ProgramDataFolder, 2);
                     }
                 }
                 else

@@ -39,7 +39,7 @@ namespace Updater
             for (int i = 0; i < stackTrace.GetFrames().Length-1; i++)
                 HeaderMsg+= " ";
             
-            HeaderMsg = HeaderMsg + methodName + "|" + DateTime.Now.ToLongTimeString() + "|" + DateTime.Now.ToShortTimeString() + "|" + Msg;
+            HeaderMsg = HeaderMsg + methodName + "|" + DateTime.Now.ToLongTimeString() + "|" + DateTime.Now.ToShortDateString() + "|" + Msg;
             
             sw.WriteLine(HeaderMsg);
             sw.Close();
