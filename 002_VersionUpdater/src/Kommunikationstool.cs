@@ -533,10 +533,9 @@ namespace VersionUpdater
                         // die Version zaehlt nur, wenn ihr Download vollstaendig ist
                         StreamReader sr = new StreamReader(files[i]);
                         sr.ReadLine();
-                        sr.ReadLine();
+                        string aFile = files[i].Replace(".info", sr.ReadLine());
                         long size = Convert.ToInt64(sr.ReadLine());
                         sr.Close();
-                        string aFile = files[i].Replace(".info", getVersionExtension(files[i]));
                         if (File.Exists(aFile) && new FileInfo(aFile).Length == size)
                         {
                             Debug(ProgramDataFolder, "Ende, return = true");
