@@ -280,17 +280,17 @@ namespace UnzipZipFile
                         return true;
                     }
                     datein.Close();
-                    string Datrei275R = "";
+                    string Dateiname = "";
                     if (zipName.Equals(""))
-                        Datrei275R = Filename;
+                        Dateiname = Filename;
                     else
-                        Datrei275R = zipName;
+                        Dateiname = zipName;
 
-                    byte[] b = new byte[Datrei275R.Length + 4];
+                    byte[] b = new byte[Dateiname.Length + 4];
 
-                    for (int i = 0; i < Datrei275R.Length; i++)  // umwandlung der Großen Character Zeichenliste in bytefolge
+                    for (int i = 0; i < Dateiname.Length; i++)  // umwandlung der Großen Character Zeichenliste in bytefolge
                     {
-                        b[i] = Convert.ToByte(Datrei275R[i]);
+                        b[i] = Convert.ToByte(Dateiname[i]);
 
                     }
 
