@@ -41,15 +41,15 @@ namespace UnzipZipFile
             Debug("Start");
             b1 = Convert.ToByte(size % 256);
             Debug("b1 = " + b1);
-            size = Convert.ToInt32(size / 256);
+            size = size / 256;
             Debug("size = " + size);
             b2 = Convert.ToByte(size % 256);
             Debug("b2 = " + b2);
-            size = Convert.ToInt32(size / 256);
+            size = size / 256;
             Debug("size = " + size);
             b3 = Convert.ToByte(size % 256);
             Debug("b3 = " + b3);
-            size = Convert.ToInt32(size / 256);
+            size = size / 256;
             Debug("size = " + size);
             b4 = Convert.ToByte(size % 256);
             Debug("b4 = " + b4);
