@@ -12,9 +12,9 @@ namespace Updater
 
         private static StreamWriter sw;
 
-        public static void Exit(string ProgramDataFodler,int ExitNr)
+        public static void Exit(string ProgramDataFolder,int ExitNr)
         {
-            debug(ProgramDataFodler, "Updater.log", "Exit(" + ExitNr.ToString()+")", 1);
+            debug(ProgramDataFolder, "Updater.log", "Exit(" + ExitNr.ToString()+")", 1);
             Environment.Exit(ExitNr);
         }
 
@@ -26,13 +26,13 @@ namespace Updater
                 return val1 + val2;
         }
 
-        public static void debug(string ProgramDataFodler, string Filename, string Msg, int DepthNr)
+        public static void debug(string ProgramDataFolder, string Filename, string Msg, int DepthNr)
         {
             StackTrace stackTrace = new StackTrace();           // get call stack
             StackFrame stackFrame = stackTrace.GetFrame(DepthNr);  // get method calls (frames)
             string methodName = stackFrame.GetMethod().Name;
 
-            sw= new StreamWriter(glue(ProgramDataFodler, Filename), true, Encoding.Unicode);
+            sw= new StreamWriter(glue(ProgramDataFolder, Filename), true, Encoding.Unicode);
 
             // Write the Header
             String HeaderMsg = "";
