@@ -38,7 +38,7 @@ namespace Updater
         }
         public static void Debug(string ProgramDataFolder,string what)
         {
-            Utilities.debug(ProgramDataFolder, "Updater.log", what, 2);
+            Utilities.debug(ProgramDataFolder, Constants.LogFile, what, 2);
         }
 
         // das FTP-Passwort wird nicht ins Log geschrieben
