@@ -43,7 +43,7 @@ namespace VersionUpdater
         private string FTPPassword;
         private string VersionDat;
         private long Action;
-        public FTPInfoData FTTPInfoDaten = new FTPInfoData();
+        public FTPInfoData FTPInfoDaten = new FTPInfoData();
         #endregion Get / Set
 
         #region constructor
@@ -135,7 +135,7 @@ namespace VersionUpdater
                     VersionUpdater.Kommunikationstool.Debug(ProgramDataFolder, "Action = Action_VersionCheck");
                     if (FTPAnfrage(FTPServer, FTPUser, FTPPassword, WarteZeit))
                     {
-                        if (FTTPInfoDaten.Version > ProgVersion) Utilities.Exit(ProgramDataFolder, 9);
+                        if (FTPInfoDaten.Version > ProgVersion) Utilities.Exit(ProgramDataFolder, 9);
                         else Utilities.Exit(ProgramDataFolder, 0);
                     }
                     else Utilities.Exit(ProgramDataFolder, 8);
@@ -201,21 +201,21 @@ namespace VersionUpdater
         {
             Debug(ProgramDataFolder, "Start");
             Debug(ProgramDataFolder, "FTPDaten = " + FTPDaten);
-            string res = getTempInetFilesDirectory() + "\\ver" + comm.FTTPInfoDaten.Version.ToString("N4") + ".info";
+            string res = getTempInetFilesDirectory() + "\\ver" + comm.FTPInfoDaten.Version.ToString("N4") + ".info";
             Debug(ProgramDataFolder, "res = " + res);
             try
             {
                 StreamWriter sw = new StreamWriter(res, false, Encoding.Unicode);
-                Debug(ProgramDataFolder, "comm.FTTPInfoDaten.AfterDownloadActionToString(comm.FTTPInfoDaten.ActionAfterDownload) = " + comm.FTTPInfoDaten.AfterDownloadActionToString(comm.FTTPInfoDaten.ActionAfterDownload));
-                sw.WriteLine(comm.FTTPInfoDaten.AfterDownloadActionToString(comm.FTTPInfoDaten.ActionAfterDownload));
-                Debug(ProgramDataFolder, "comm.FTTPInfoDaten.ftpFile = " + comm.FTTPInfoDaten.ftpFile);
-                string[] words = comm.FTTPInfoDaten.ftpFile.Split('.');
+                Debug(ProgramDataFolder, "comm.FTPInfoDaten.AfterDownloadActionToString(comm.FTPInfoDaten.ActionAfterDownload) = " + comm.FTPInfoDaten.AfterDownloadActionToString(comm.FTPInfoDaten.ActionAfterDownload));
+                sw.WriteLine(comm.FTPInfoDaten.AfterDownloadActionToString(comm.FTPInfoDaten.ActionAfterDownload));
+                Debug(ProgramDataFolder, "comm.FTPInfoDaten.ftpFile = " + comm.FTPInfoDaten.ftpFile);
+                string[] words = comm.FTPInfoDaten.ftpFile.Split('.');
                 Debug(ProgramDataFolder, "words.length = " + words.Length);
                 for (int i = 0; i < words.Length; i++) Debug(ProgramDataFolder, "words["+i+"] = " + words[i]);
                 Debug(ProgramDataFolder, "words[words.Length-1] = " + words[words.Length - 1]);
                 sw.WriteLine("." + words[words.Length-1]);
-                Debug(ProgramDataFolder, "comm.FTTPInfoDaten.FileSize = " + comm.FTTPInfoDaten.FileSize);
-                sw.WriteLine(comm.FTTPInfoDaten.FileSize);
+                Debug(ProgramDataFolder, "comm.FTPInfoDaten.FileSize = " + comm.FTPInfoDaten.FileSize);
+                sw.WriteLine(comm.FTPInfoDaten.FileSize);
                 sw.Close();
             }
             catch (Exception ex)
@@ -265,8 +265,8 @@ namespace VersionUpdater
             else
             {
                 Debug(ProgramDataFolder, "Ende");
-                Debug(ProgramDataFolder, "Action = " + FTTPInfoDaten.AfterDownloadActionToString(AfterDownloadAction.Execute));
-                return FTTPInfoDaten.AfterDownloadActionToString(AfterDownloadAction.Execute);
+                Debug(ProgramDataFolder, "Action = " + FTPInfoDaten.AfterDownloadActionToString(AfterDownloadAction.Execute));
+                return FTPInfoDaten.AfterDownloadActionToString(AfterDownloadAction.Execute);
             }
         }
 
@@ -616,71 +616,71 @@ namespace VersionUpdater
                         if (line.IndexOf("NextFTPServer=") > -1)
                         {
                             line = line.Remove(0, "NextFTPServer=".Length);
-                            FTTPInfoDaten.nextftpSite = line;
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.nextftpSite = " + FTTPInfoDaten.nextftpSite);
+                            FTPInfoDaten.nextftpSite = line;
+                            Debug(ProgramDataFolder, "FTPInfoDaten.nextftpSite = " + FTPInfoDaten.nextftpSite);
                             count++;
                         }
                         else if (line.IndexOf("NextFTPUser=") > -1)
                         {
                             line = line.Remove(0, "NextFTPUser=".Length);
-                            FTTPInfoDaten.nextftpUser = line;
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.nextftpUser = " + FTTPInfoDaten.nextftpUser);
+                            FTPInfoDaten.nextftpUser = line;
+                            Debug(ProgramDataFolder, "FTPInfoDaten.nextftpUser = " + FTPInfoDaten.nextftpUser);
                             count++;
                         }
                         else if (line.IndexOf("NextFTPPassword=") > -1)
                         {
                             line = line.Remove(0, "NextFTPPassword=".Length);
-                            FTTPInfoDaten.nextftpPassword = line;
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.nextftpPassword = ****");
+                            FTPInfoDaten.nextftpPassword = line;
+                            Debug(ProgramDataFolder, "FTPInfoDaten.nextftpPassword = ****");
                             count++;
                         }
                         else if (line.IndexOf("Version=") > -1)
                         {
                             line = line.Remove(0, "Version=".Length);
-                            FTTPInfoDaten.Version = Convert.ToDouble(line.Replace(",", "."), CultureInfo.InvariantCulture);
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.Version = " + FTTPInfoDaten.Version.ToString("N4"));
+                            FTPInfoDaten.Version = Convert.ToDouble(line.Replace(",", "."), CultureInfo.InvariantCulture);
+                            Debug(ProgramDataFolder, "FTPInfoDaten.Version = " + FTPInfoDaten.Version.ToString("N4"));
                             count++;
                         }
                         else if (line.IndexOf("FTPFile=") > -1)
                         {
                             line = line.Remove(0, "FTPFile=".Length);
-                            FTTPInfoDaten.ftpFile = line;
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.ftpFile = " + FTTPInfoDaten.ftpFile);
+                            FTPInfoDaten.ftpFile = line;
+                            Debug(ProgramDataFolder, "FTPInfoDaten.ftpFile = " + FTPInfoDaten.ftpFile);
                             count++;
                         }
                         else if (line.IndexOf("FTPUser=") > -1)
                         {
                             line = line.Remove(0, "FTPUser=".Length);
-                            FTTPInfoDaten.ftpUser = line;
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.ftpUser = " + FTTPInfoDaten.ftpUser);
+                            FTPInfoDaten.ftpUser = line;
+                            Debug(ProgramDataFolder, "FTPInfoDaten.ftpUser = " + FTPInfoDaten.ftpUser);
                             count++;
                         }
                         else if (line.IndexOf("FTPPassword=") > -1)
                         {
                             line = line.Remove(0, "FTPPassword=".Length);
-                            FTTPInfoDaten.ftpPassword = line;
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.ftpPassword = ****");
+                            FTPInfoDaten.ftpPassword = line;
+                            Debug(ProgramDataFolder, "FTPInfoDaten.ftpPassword = ****");
                             count++;
                         }
                         else if (line.IndexOf("ActionAfterDownload=") > -1)
                         {
                             line = line.Remove(0, "ActionAfterDownload=".Length);
-                            FTTPInfoDaten.ActionAfterDownload = FTTPInfoDaten.StringToAfterDownloadAction(line);
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.ActionAfterDownload = " + FTTPInfoDaten.AfterDownloadActionToString(FTTPInfoDaten.ActionAfterDownload));
+                            FTPInfoDaten.ActionAfterDownload = FTPInfoDaten.StringToAfterDownloadAction(line);
+                            Debug(ProgramDataFolder, "FTPInfoDaten.ActionAfterDownload = " + FTPInfoDaten.AfterDownloadActionToString(FTPInfoDaten.ActionAfterDownload));
                             count++;
                         }
                         else if (line.IndexOf("FileSizeBytes=") > -1)
                         {
                             line = line.Remove(0, "FileSizeBytes=".Length);
-                            FTTPInfoDaten.FileSize = Convert.ToInt64(line);
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.FileSize = " + FTTPInfoDaten.FileSize);
+                            FTPInfoDaten.FileSize = Convert.ToInt64(line);
+                            Debug(ProgramDataFolder, "FTPInfoDaten.FileSize = " + FTPInfoDaten.FileSize);
                             count++;
                         }
                         else if (line.IndexOf("InfoHTTPSite=") > -1)
                         {
                             line = line.Remove(0, "InfoHTTPSite=".Length);
-                            FTTPInfoDaten.InfoHTTPPage = line;
-                            Debug(ProgramDataFolder, "FTTPInfoDaten.InfoHTTPPage = " + FTTPInfoDaten.InfoHTTPPage);
+                            FTPInfoDaten.InfoHTTPPage = line;
+                            Debug(ProgramDataFolder, "FTPInfoDaten.InfoHTTPPage = " + FTPInfoDaten.InfoHTTPPage);
                             count++;
                         }
                     }
@@ -743,48 +743,48 @@ namespace VersionUpdater
         public void CheckIfNewVersionAvailable()
         {
             Debug(ProgramDataFolder, "Start");
-            Debug(ProgramDataFolder, "FTTPInfoDaten.Version = " + FTTPInfoDaten.Version.ToString("N4"));
+            Debug(ProgramDataFolder, "FTPInfoDaten.Version = " + FTPInfoDaten.Version.ToString("N4"));
             Debug(ProgramDataFolder, "ProgVersion = " + ProgVersion);
-            if (FTTPInfoDaten.Version > ProgVersion)
+            if (FTPInfoDaten.Version > ProgVersion)
             {
                 switch (Action)
                 {
                     case Action_Complete:
                         Debug(ProgramDataFolder, "Action == Action_Complete");
-                        Debug(ProgramDataFolder, "FTTPInfoDaten.Version > ProgVersion");
-                        if (isVersionOnHDD(FTTPInfoDaten.Version))
+                        Debug(ProgramDataFolder, "FTPInfoDaten.Version > ProgVersion");
+                        if (isVersionOnHDD(FTPInfoDaten.Version))
                         {
-                            Debug(ProgramDataFolder, "isVersionOnHDD(FTTPInfoDaten.Version) = true");
-                            Debug(ProgramDataFolder, "startUpdater(" + getUpdateFilename(FTTPInfoDaten.Version) + "," + FTTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTTPInfoDaten.Version)) + ")");
-                            startUpdater(getUpdateFilename(FTTPInfoDaten.Version), FTTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTTPInfoDaten.Version)), FTTPInfoDaten.Version);
+                            Debug(ProgramDataFolder, "isVersionOnHDD(FTPInfoDaten.Version) = true");
+                            Debug(ProgramDataFolder, "startUpdater(" + getUpdateFilename(FTPInfoDaten.Version) + "," + FTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTPInfoDaten.Version)) + ")");
+                            startUpdater(getUpdateFilename(FTPInfoDaten.Version), FTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTPInfoDaten.Version)), FTPInfoDaten.Version);
                         }
                         else
                         {
-                            Debug(ProgramDataFolder, "isVersionOnHDD(FTTPInfoDaten.Version) = false");
+                            Debug(ProgramDataFolder, "isVersionOnHDD(FTPInfoDaten.Version) = false");
                             Debug(ProgramDataFolder, "startDownloader()");
                             startDownloader();
                         }
                         break;
                     case Action_OnlyFTPDownload:
                         Debug(ProgramDataFolder, "Action == Action_OnlyFTPDownload");
-                        Debug(ProgramDataFolder, "isVersionOnHDD(FTTPInfoDaten.Version) = false");
+                        Debug(ProgramDataFolder, "isVersionOnHDD(FTPInfoDaten.Version) = false");
                         Debug(ProgramDataFolder, "startDownloader()");
                         startDownloader();
                         break;
                     case Action_OnlyUpdate:
                         Debug(ProgramDataFolder, "Action == Action_OnlyUpdate");
-                        if (isVersionOnHDD(FTTPInfoDaten.Version))
+                        if (isVersionOnHDD(FTPInfoDaten.Version))
                         {
-                            Debug(ProgramDataFolder, "isVersionOnHDD(FTTPInfoDaten.Version) = true");
-                            Debug(ProgramDataFolder, "startUpdater(" + getUpdateFilename(FTTPInfoDaten.Version) + "," + FTTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTTPInfoDaten.Version)) + ")");
-                            startUpdater(getUpdateFilename(FTTPInfoDaten.Version), FTTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTTPInfoDaten.Version)), FTTPInfoDaten.Version);
+                            Debug(ProgramDataFolder, "isVersionOnHDD(FTPInfoDaten.Version) = true");
+                            Debug(ProgramDataFolder, "startUpdater(" + getUpdateFilename(FTPInfoDaten.Version) + "," + FTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTPInfoDaten.Version)) + ")");
+                            startUpdater(getUpdateFilename(FTPInfoDaten.Version), FTPInfoDaten.StringToAfterDownloadAction(getVersionAction(FTPInfoDaten.Version)), FTPInfoDaten.Version);
                         }
                         break;
                 }
             }
             else
             {
-                Debug(ProgramDataFolder, "FTTPInfoDaten.Version <= ProgVersion");
+                Debug(ProgramDataFolder, "FTPInfoDaten.Version <= ProgVersion");
                 Debug(ProgramDataFolder, "Ende");
                 Utilities.Exit(ProgramDataFolder, 0);
             }
@@ -793,15 +793,15 @@ namespace VersionUpdater
 
         public void updateNewFTPData()
         {
-            Debug(ProgramDataFolder, "FTTPInfoDaten.nextftpSite = " + FTTPInfoDaten.nextftpSite);
-            Debug(ProgramDataFolder, "FTTPInfoDaten.nextftpUser = " + FTTPInfoDaten.nextftpUser);
-            Debug(ProgramDataFolder, "FTTPInfoDaten.nextftpPassword = ****");
+            Debug(ProgramDataFolder, "FTPInfoDaten.nextftpSite = " + FTPInfoDaten.nextftpSite);
+            Debug(ProgramDataFolder, "FTPInfoDaten.nextftpUser = " + FTPInfoDaten.nextftpUser);
+            Debug(ProgramDataFolder, "FTPInfoDaten.nextftpPassword = ****");
             Debug(ProgramDataFolder, "FTPServer = " + FTPServer);
             Debug(ProgramDataFolder, "FTPUser = " + FTPUser);
             Debug(ProgramDataFolder, "FTPPassword = ****");
-            if (!(FTTPInfoDaten.nextftpSite == FTPServer &&
-                FTTPInfoDaten.nextftpUser == FTPUser &&
-                FTTPInfoDaten.nextftpPassword == FTPPassword))
+            if (!(FTPInfoDaten.nextftpSite == FTPServer &&
+                FTPInfoDaten.nextftpUser == FTPUser &&
+                FTPInfoDaten.nextftpPassword == FTPPassword))
             {
                 Debug(ProgramDataFolder, "new FTP-Data <> old FTP-Data");
                 Debug(ProgramDataFolder, "read old Data : " + comm.VersionDat);
@@ -823,19 +823,19 @@ namespace VersionUpdater
                     if (FTPDat[i].IndexOf("FTPServer") > -1)
                     {
                         Debug(ProgramDataFolder, "Content recognized : " + FTPDat[i]);
-                        FTPDat[i] = "FTPServer" + '=' + comm.FTTPInfoDaten.nextftpSite;
+                        FTPDat[i] = "FTPServer" + '=' + comm.FTPInfoDaten.nextftpSite;
                         Debug(ProgramDataFolder, "write new Content : " + FTPDat[i]);
                     }
                     if (FTPDat[i].IndexOf("FTPUser") > -1)
                     {
                         Debug(ProgramDataFolder, "Content recognized : " + FTPDat[i]);
-                        FTPDat[i] = "FTPUser" + '=' + comm.FTTPInfoDaten.nextftpUser;
+                        FTPDat[i] = "FTPUser" + '=' + comm.FTPInfoDaten.nextftpUser;
                         Debug(ProgramDataFolder, "write new Content : " + FTPDat[i]);
                     }
                     if (FTPDat[i].IndexOf("FTPPassword") > -1)
                     {
                         Debug(ProgramDataFolder, "Content recognized : " + Utilities.hidePasswordLine(FTPDat[i]));
-                        FTPDat[i] = "FTPPassword" + '=' + comm.FTTPInfoDaten.nextftpPassword;
+                        FTPDat[i] = "FTPPassword" + '=' + comm.FTPInfoDaten.nextftpPassword;
                         Debug(ProgramDataFolder, "write new Content : " + Utilities.hidePasswordLine(FTPDat[i]));
                     }
                     writer.WriteLine(FTPDat[i]);
@@ -858,7 +858,7 @@ namespace VersionUpdater
                 Debug(ProgramDataFolder, "getMaxVersionOnHDD() > ProgVersion");
                 Debug(ProgramDataFolder, "startUpdater(" + getMaxVersionOnHDDFilename() + "," + getVersionAction(getMaxVersionOnHDDVersion()));
                 Debug(ProgramDataFolder, "getMaxVersionOnHDDFilename() = " + getMaxVersionOnHDDVersion());
-                startUpdater(getMaxVersionOnHDDFilename(), comm.FTTPInfoDaten.StringToAfterDownloadAction(getVersionAction(getMaxVersionOnHDDVersion())), getMaxVersionOnHDDVersion());
+                startUpdater(getMaxVersionOnHDDFilename(), comm.FTPInfoDaten.StringToAfterDownloadAction(getVersionAction(getMaxVersionOnHDDVersion())), getMaxVersionOnHDDVersion());
             }
             else
             {
@@ -893,7 +893,7 @@ namespace VersionUpdater
         {
             Debug(ProgramDataFolder, "Start");
             Debug(ProgramDataFolder, "updateFile = " + updateFile);
-            Debug(ProgramDataFolder, "ActionAfterDownload = " + comm.FTTPInfoDaten.AfterDownloadActionToString(ActionAfterDownload));
+            Debug(ProgramDataFolder, "ActionAfterDownload = " + comm.FTPInfoDaten.AfterDownloadActionToString(ActionAfterDownload));
             if (updateFile.Equals(""))
             {
                 Debug(ProgramDataFolder, "updateFile.Equals(\"\")");
@@ -931,7 +931,7 @@ namespace VersionUpdater
                         getDirParameter(ProgDir) + " " +
                         getDirParameter(exeFile) + " " +
                         WarteZeit.ToString() + " " +
-                        FTTPInfoDaten.AfterDownloadActionToString(ActionAfterDownload) + " " +
+                        FTPInfoDaten.AfterDownloadActionToString(ActionAfterDownload) + " " +
                         getDirParameter(VersionDat) + " " +
                         newVersion.ToString("N4");
                     Debug(ProgramDataFolder, "startUpdater, p.StartInfo.FileName = " + installProcess.StartInfo.FileName);
@@ -964,10 +964,10 @@ namespace VersionUpdater
                 FTPInfoForm FTPInfoParentForm = new FTPInfoForm();
                 FTPInfoParentForm.Icon = FormsIcon;
                 Debug(ProgramDataFolder, "start Dialog");
-                doit = FTPInfoParentForm.Execute(comm.FTTPInfoDaten, Programmname2show) == DialogResult.OK;
+                doit = FTPInfoParentForm.Execute(comm.FTPInfoDaten, Programmname2show) == DialogResult.OK;
                 Debug(ProgramDataFolder, "doit = ");
             }
-            if (doit) writeDownloadFTPFileInfoFile(comm.FTTPInfoDaten);
+            if (doit) writeDownloadFTPFileInfoFile(comm.FTPInfoDaten);
             Debug(ProgramDataFolder, "doit = " + doit);
             if (doit)
             {
@@ -975,9 +975,9 @@ namespace VersionUpdater
                 downloaderProcess.StartInfo.UseShellExecute = false;
                 downloaderProcess.StartInfo.CreateNoWindow = true;
                 downloaderProcess.StartInfo.FileName = System.IO.Path.GetDirectoryName(exeFile) + "\\updater.exe";
-                downloaderProcess.StartInfo.Arguments = getDirParameter(ProgramDataFolder) + " " + quoteArgument(Progname) + " 2 " + FTTPInfoDaten.Version + " " + quoteArgument(FTTPInfoDaten.ftpFile) + " " + quoteArgument(FTTPInfoDaten.ftpUser) + " " + quoteArgument(FTTPInfoDaten.ftpPassword) + " " + getDirParameter(getTempInetFilesDirectory()) + " " + WarteZeit.ToString() + " " + getVersionExtension(FTTPInfoDaten.Version);
+                downloaderProcess.StartInfo.Arguments = getDirParameter(ProgramDataFolder) + " " + quoteArgument(Progname) + " 2 " + FTPInfoDaten.Version + " " + quoteArgument(FTPInfoDaten.ftpFile) + " " + quoteArgument(FTPInfoDaten.ftpUser) + " " + quoteArgument(FTPInfoDaten.ftpPassword) + " " + getDirParameter(getTempInetFilesDirectory()) + " " + WarteZeit.ToString() + " " + getVersionExtension(FTPInfoDaten.Version);
                 Debug(ProgramDataFolder, "startDownloader, p.StartInfo.FileName = " + downloaderProcess.StartInfo.FileName);
-                Debug(ProgramDataFolder, "startDownloader, p.StartInfo.Arguments = " + downloaderProcess.StartInfo.Arguments.Replace(quoteArgument(FTTPInfoDaten.ftpPassword), "\"****\""));
+                Debug(ProgramDataFolder, "startDownloader, p.StartInfo.Arguments = " + downloaderProcess.StartInfo.Arguments.Replace(quoteArgument(FTPInfoDaten.ftpPassword), "\"****\""));
                 downloaderProcess.Start();
                 Debug(ProgramDataFolder, "Ende");
                 Utilities.Exit(ProgramDataFolder, 5);
