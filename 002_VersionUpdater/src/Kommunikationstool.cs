@@ -586,7 +586,6 @@ namespace VersionUpdater
                 Debug(ProgramDataFolder, "past: FtpWebResponse response = (FtpWebResponse)request.GetResponse();");
                 Stream NetWorkStream = response.GetResponseStream();
 
-                long FTPsize = response.ContentLength;
                 // Buffersize 64 KByte
                 int buflength = 65536;
                 byte[] buffer = new byte[buflength];

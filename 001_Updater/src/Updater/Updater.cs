@@ -339,7 +339,6 @@ namespace Updater
 
                         System.Net.FtpWebResponse response = (System.Net.FtpWebResponse)ftpClient.GetResponse();
                         Stream ftpStream = response.GetResponseStream();
-                        long cl = response.ContentLength;
                         int bufferSize = 65536;
                         Byte[] buffer = new Byte[bufferSize];
                         int readCount;
